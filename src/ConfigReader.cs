@@ -357,9 +357,9 @@ namespace Cydalor.Mods.COINuclearReactorModification
             public static FieldInfo b_ma, b_mp, b_w, b_pq;
 
             /// <summary>
-            /// Field handles are looked up once, on the first cost change, from the non-public
-            /// nested type Reflections of COINReactorMod. A missing type leaves all four handles
-            /// null.
+            /// Field handles are read once, on the first cost change, as the values of the static
+            /// fields of the non-public nested type Reflections of COINReactorMod. A missing type
+            /// leaves all four handles null.
             /// </summary>
             static ReflectionCache()
             {
@@ -372,10 +372,10 @@ namespace Cydalor.Mods.COINuclearReactorModification
                     return;
                 }
 
-                b_mp = reflectionsType.GetField("b_mp", BindingFlags.Static | BindingFlags.Public);
-                b_ma = reflectionsType.GetField("b_ma", BindingFlags.Static | BindingFlags.Public);
-                b_w = reflectionsType.GetField("b_w", BindingFlags.Static | BindingFlags.Public);
-                b_pq = reflectionsType.GetField("b_pq", BindingFlags.Static | BindingFlags.Public);
+                b_mp = reflectionsType.GetField("b_mp", BindingFlags.Static | BindingFlags.Public)?.GetValue(null) as FieldInfo;
+                b_ma = reflectionsType.GetField("b_ma", BindingFlags.Static | BindingFlags.Public)?.GetValue(null) as FieldInfo;
+                b_w = reflectionsType.GetField("b_w", BindingFlags.Static | BindingFlags.Public)?.GetValue(null) as FieldInfo;
+                b_pq = reflectionsType.GetField("b_pq", BindingFlags.Static | BindingFlags.Public)?.GetValue(null) as FieldInfo;
 
                 // b_mp is looked up and checked here but not used by CreateCostModifier.
                 if (b_mp == null) Log.Error("[核反应堆Mod] 缺失b_mp字段，维护成本产品无法修改！");

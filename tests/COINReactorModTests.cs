@@ -54,6 +54,24 @@ namespace Cydalor.Mods.COINuclearReactorModification.Tests
             Assert.Same(otherRecipes, other.Recipes);
         }
 
+        private static int[] Amounts(EntityCosts c) =>
+            c.Price.Select(q => q.Quantity.Value).Append(c.Maintenance.MaxMaintenancePerMonth.Value).Append(c.Workers).ToArray();
+
+        [Fact]
+        public void RegistrationScalesEachReactorsBaseCostsByItsMultiplier()
+        {
+            TestConfig.Write("T1_CostMultiplier=2", "FBR_CostMultiplier=0.1");
+
+            ((IMod)m_mod).RegisterPrototypes(m_registrator);
+
+            int[] t1Base = Amounts(Mafi.Base.Costs.Buildings.NuclearReactor.MapToEntityCosts(m_registrator));
+            Assert.Equal(t1Base.Select(a => a * 2), Amounts(Proto("NuclearReactor").Costs));
+            // 300, 200, 4 price, 4 maintenance and 4 workers: a tenth of 4 rounds to 0 and is raised to 1.
+            Assert.Equal(new[] { 30, 20, 1, 1, 1 }, Amounts(Proto("FastBreederReactor").Costs));
+            Assert.Equal(Amounts(Mafi.Base.Costs.Buildings.NuclearReactorT2.MapToEntityCosts(m_registrator)),
+                         Amounts(Proto("NuclearReactorT2").Costs));
+        }
+
         // FastBreederReactor: heat per output 40 and SteamReductionDiv 2, so one unit costs 80 heat.
         private (NuclearReactor, ProductsManager) InitializedReactorWith250HeatAnd5Water()
         {
