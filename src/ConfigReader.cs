@@ -202,12 +202,12 @@ namespace Cydalor.Mods.COINuclearReactorModification
                 multiplier = 1f;
             }
             // 范围校验
-            float validMulti = ClampFloat(multiplier, Min_Recipe_Multiplier, 20f);
+            float validMulti = ClampFloat(multiplier, Min_Recipe_Multiplier, Max_Recipe_Multiplier);
             // The 0.01 tolerance keeps tiny float differences from triggering a warning. A clamped
             // value that differs by less than that is not reported.
             if (Math.Abs(validMulti - multiplier) > 0.01f)
             {
-                Log.Warning($"[核反应堆Mod] 配方项{key}超范围（0.1~20.0），按{validMulti:F1}倍处理");
+                Log.Warning($"[核反应堆Mod] 配方项{key}超范围（0.1~10.0），按{validMulti:F1}倍处理");
             }
             Log.Info($"[核反应堆Mod] 配方项{key}：输入{multiplier:F1} → 有效{validMulti:F1}倍");
 

@@ -19,14 +19,14 @@ namespace Cydalor.Mods.COINuclearReactorModification.Tests
             Assert.Equal((16, 16), (ConfigReader.Current.T1.water, ConfigReader.Current.T1.steam));
             Assert.Equal(1f, ConfigReader.Current.FBRCostMultiplier);
 
-            TestConfig.Write("T1_Multiplier=1.5", "T2_Multiplier=abc", "FBR_Multiplier=50", "Unknown_Key=3",
+            TestConfig.Write("T1_Multiplier=1.5", "T2_Multiplier=abc", "FBR_Multiplier=15", "Unknown_Key=3",
                              "T1_CostMultiplier=9");
             ConfigReader.LoadConfig();
 
             ReactorConfig c = ConfigReader.Current;
             Assert.Equal((24, 24), (c.T1.water, c.T1.steam));
             Assert.Equal((16, 16), (c.T2.water, c.T2.steam));
-            Assert.Equal((320, 320), (c.FBR.water, c.FBR.steam));
+            Assert.Equal((160, 160), (c.FBR.water, c.FBR.steam));
             Assert.Equal(2f, c.T1CostMultiplier);
         }
     }
