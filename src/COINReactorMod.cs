@@ -13,7 +13,7 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using System;
 using System.Collections.Generic;
-using HJ = HarmonyLib;
+using HarmonyLib;
 using static Cydalor.Mods.COINuclearReactorModification.COINReactorMod;
 
 namespace Cydalor.Mods.COINuclearReactorModification;
@@ -35,7 +35,7 @@ public sealed class COINReactorMod : IMod, IDisposable
     /// </summary>
     public Option<IConfig> ModConfig => Option<IConfig>.Some(new COINReactorModConfig());
 
-    public readonly HJ.Harmony hInstance;
+    public readonly Harmony hInstance;
 
     public ModManifest Manifest { get; }
     public ModJsonConfig JsonConfig { get; }
@@ -45,7 +45,7 @@ public sealed class COINReactorMod : IMod, IDisposable
         Manifest = manifest;
         JsonConfig = new ModJsonConfig(this);
         // Dispose removes patches by this id.
-        hInstance = new HJ.Harmony("COINReactorMod");
+        hInstance = new Harmony("COINReactorMod");
     }
 
     public sealed class COINReactorModConfig : IConfig { }
@@ -200,13 +200,13 @@ public sealed class COINReactorMod : IMod, IDisposable
     }
 
     // 核心修改
-    [HJ.HarmonyPatch(typeof(Mafi.Core.Factory.NuclearReactors.NuclearReactor),
-                     "Mafi.Core.Entities.IEntityWithSimUpdate.SimUpdate")]
-    [HJ.HarmonyPatchCategory("COINRP")]
+    [HarmonyPatch(typeof(Mafi.Core.Factory.NuclearReactors.NuclearReactor),
+                  "Mafi.Core.Entities.IEntityWithSimUpdate.SimUpdate")]
+    [HarmonyPatchCategory("COINRP")]
     public class Patch
     {
         // 将函数后处理 实际上等于重载
-        [HJ.HarmonyPostfix]
+        [HarmonyPostfix]
         public static void Postfix(NuclearReactor __instance)
         {
             // 如果没熔毁就继续, 这样熔毁的时候还是走原先的流程 (确信)
