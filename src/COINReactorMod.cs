@@ -14,7 +14,6 @@ using Mafi.Core.Prototypes;
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using static Cydalor.Mods.COINuclearReactorModification.COINReactorMod;
 
 namespace Cydalor.Mods.COINuclearReactorModification;
 
