@@ -79,7 +79,7 @@ public sealed class COINReactorMod : IMod, IDisposable
             return Message("当前成本:\n  (建筑和维护成本)\n" + bp);
         }
 
-        public static string DectectTpl(string s)
+        public static string DetectTpl(string s)
         {
             return Message("检测到原型 " + s + "！");
         }
@@ -279,7 +279,7 @@ public sealed class COINReactorMod : IMod, IDisposable
         // Only the three ids in the switch are changed. Any other reactor prototype is logged and
         // keeps its own costs and recipes.
         foreach (var p in registrator.PrototypesDb.All<NuclearReactorProto>()) {
-            Log.Info(Formatters.DectectTpl(p.Id.Value));
+            Log.Info(Formatters.DetectTpl(p.Id.Value));
 
             DataPair? dt = null;
             switch (p.Id.Value) {
