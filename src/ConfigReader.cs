@@ -363,8 +363,8 @@ namespace Cydalor.Mods.COINuclearReactorModification
             /// </summary>
             static ReflectionCache()
             {
-                Type constants = typeof(COINReactorMod);
-                Type reflectionsType = constants.GetNestedType("Reflections", BindingFlags.NonPublic);
+                Type modType = typeof(COINReactorMod);
+                Type reflectionsType = modType.GetNestedType("Reflections", BindingFlags.NonPublic);
 
                 if (reflectionsType == null)
                 {
