@@ -199,7 +199,7 @@ namespace Cydalor.Mods.COINuclearReactorModification
             if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out multiplier))
             {
                 Log.Warning($"[核反应堆Mod] 配方项{key}输入无效（需小数，如1.5），按1.0倍处理");
-                multiplier = 1f;
+                multiplier = Default_Multiplier;
             }
             // 范围校验
             float validMulti = ClampFloat(multiplier, Min_Recipe_Multiplier, Max_Recipe_Multiplier);
@@ -224,7 +224,7 @@ namespace Cydalor.Mods.COINuclearReactorModification
             if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out multiplier))
             {
                 Log.Warning($"[核反应堆Mod] 成本项{key}输入无效（需小数，如1.5），按1.0倍处理");
-                multiplier = 1f;
+                multiplier = Default_Multiplier;
             }
             // 范围校验
             float validMulti = ClampFloat(multiplier, Min_Cost_Multiplier, Max_Cost_Multiplier);
